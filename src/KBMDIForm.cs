@@ -221,6 +221,7 @@ namespace KBAdvancedAltTab
             this.SuspendLayout();
             this.ClientSize = new System.Drawing.Size(856, 476);
             this.IsMdiContainer = true;
+            this.KeyPreview = true;
             this.Name = "KBMDIForm";
             this.KeyUp += new System.Windows.Forms.KeyEventHandler(this.KBMDIForm_KeyUp);
             this.ResumeLayout(false);

@@ -64,6 +64,53 @@ namespace KBAdvancedAltTab.Tests
             Assert.Null(this.Caption);
         }
 
+        [Fact]
+        public void ReleasingCtrlActivatesFramedChildAndClosesPanel()
+        {
+            this.Show(4);
+            this.Turn(4, true);
+            this.Turn(4, true);
+            Form target = this.form.MdiChildren[this.Framed];
+            Assert.NotSame(this.form.ActiveMdiChild, target);
+            Xdo("keyup ctrl");
+            this.WaitFor(() => this.form.ActiveMdiChild == target && this.Switcher == null && this.Caption == null);
+        }
+
+        [Fact]
+        public void ReleasingCtrlRestoresMinimizedFramedChild()
+        {
+            this.Show(3);
+            Form target = this.form.MdiChildren[1];
+            target.WindowState = FormWindowState.Minimized;
+            this.Turn(4, true);
+            while (this.Framed != 1)
+            {
+                this.Turn(4, true);
+            }
+
+            Xdo("keyup ctrl");
+            this.WaitFor(() => target.WindowState == FormWindowState.Normal && this.form.ActiveMdiChild == target);
+        }
+
+        [Fact]
+        public void KeyReleaseWithoutPanelChangesNothingAndNextOpenRebuilds()
+        {
+            this.Show(3);
+            this.Turn(4, true);
+            Xdo("keyup ctrl");
+            this.WaitFor(() => this.Switcher == null);
+            this.form.MdiChildren[2].Close();
+            Form active = this.form.ActiveMdiChild;
+            int releases = 0;
+            this.form.KeyUp += (s, e) => releases++;
+            Xdo("keydown ctrl keyup ctrl");
+            this.WaitFor(() => releases == 1);
+            Assert.Same(active, this.form.ActiveMdiChild);
+            Assert.Null(this.Switcher);
+            this.Turn(4, true);
+            Assert.Equal(2, this.Switcher.Controls.Count);
+        }
+
         public void Dispose()
         {
             Xdo("keyup ctrl");
