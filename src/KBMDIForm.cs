@@ -137,13 +137,14 @@ namespace KBAdvancedAltTab
                             }
                         }
 
-                        // When no child reports Focused, the first thumbnail is selected so the
-                        // index is always valid while the panel is shown. MdiChildren.Length > 0
-                        // above guarantees Controls[0] exists.
+                        // When no child reports Focused, the first thumbnail is selected and the
+                        // caption names the first child, so the index is always valid while the
+                        // panel is shown. MdiChildren.Length > 0 above guarantees Controls[0] exists.
                         if (this.intFocusedPicID == -1)
                         {
                             this.intFocusedPicID = 0;
                             (this.pnlAdvancedAltTab.Controls[0] as PictureBox).BorderStyle = BorderStyle.Fixed3D;
+                            this.lblSelectedChildCaption.Text = base.MdiChildren[0].Text;
                         }
 
                         base.Controls.Add(this.pnlAdvancedAltTab);

@@ -111,6 +111,20 @@ namespace KBAdvancedAltTab.Tests
             Assert.Equal(2, this.Switcher.Controls.Count);
         }
 
+        [Fact]
+        public void CaptionNamesFirstChildWhenNoChildIsFocused()
+        {
+            this.Show(3);
+            this.Turn(4, true);
+            Assert.Equal(this.form.MdiChildren[0].Text, this.Caption.Text);
+            this.Turn(4, true);
+            Xdo("keyup ctrl");
+            this.WaitFor(() => this.Switcher == null);
+            this.Turn(4, true);
+            Assert.Equal(0, this.Framed);
+            Assert.Equal(this.form.MdiChildren[0].Text, this.Caption.Text);
+        }
+
         public void Dispose()
         {
             Xdo("keyup ctrl");
