@@ -137,9 +137,9 @@ namespace KBAdvancedAltTab
                             }
                         }
 
-                        // When no child reports Focused, the first thumbnail is selected and the
-                        // caption names the first child, so the index is always valid while the
-                        // panel is shown. MdiChildren.Length > 0 above guarantees Controls[0] exists.
+                        // When no child reports Focused, the first thumbnail is selected so the
+                        // index is always valid while the panel is shown, and the caption names the
+                        // first child. MdiChildren.Length > 0 above guarantees Controls[0] exists.
                         if (this.intFocusedPicID == -1)
                         {
                             this.intFocusedPicID = 0;
