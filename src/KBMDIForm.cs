@@ -126,7 +126,7 @@ namespace KBAdvancedAltTab
                             item.Image = this.SaveBitmap(form);
                             item.SizeMode = PictureBoxSizeMode.Zoom;
                             num++;
-                            if (form.Focused)
+                            if (form.ContainsFocus)
                             {
                                 item.BorderStyle = BorderStyle.Fixed3D;
                                 // Thumbnails are added in MdiChildren order, so a control index
@@ -137,7 +137,7 @@ namespace KBAdvancedAltTab
                             }
                         }
 
-                        // When no child reports Focused, the first thumbnail is selected so the
+                        // When no child holds the focus, the first thumbnail is selected so the
                         // index is always valid while the panel is shown, and the caption names the
                         // first child. MdiChildren.Length > 0 above guarantees Controls[0] exists.
                         if (this.intFocusedPicID == -1)

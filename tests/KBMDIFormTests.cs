@@ -35,7 +35,9 @@ namespace KBAdvancedAltTab.Tests
             Assert.All(pictures, p => Assert.Equal(new Size(95, 72), p.Size));
             // Each child has its own width, so a snapshot's width tells which child it shows.
             Assert.Equal(this.form.MdiChildren.Select(c => c.Width), pictures.Select(p => p.Image.Width));
-            Assert.InRange(this.Framed, 0, 4);
+            // The child whose TextBox holds the focus is selected first.
+            Assert.Equal(Array.IndexOf(this.form.MdiChildren, this.form.ActiveMdiChild), this.Framed);
+            Assert.Equal(this.form.ActiveMdiChild.Text, this.Caption.Text);
         }
 
         [Fact]
@@ -112,14 +114,17 @@ namespace KBAdvancedAltTab.Tests
         }
 
         [Fact]
-        public void CaptionNamesFirstChildWhenNoChildIsFocused()
+        public void CaptionNamesFirstChildWhenNoChildHoldsFocus()
         {
             this.Show(3);
+            // The MdiClient takes the focus, so no child holds it.
+            this.Client.Focus();
             this.Turn(4, true);
             Assert.Equal(this.form.MdiChildren[0].Text, this.Caption.Text);
             this.Turn(4, true);
             Xdo("keyup ctrl");
             this.WaitFor(() => this.Switcher == null);
+            this.Client.Focus();
             this.Turn(4, true);
             Assert.Equal(0, this.Framed);
             Assert.Equal(this.form.MdiChildren[0].Text, this.Caption.Text);
@@ -140,7 +145,7 @@ namespace KBAdvancedAltTab.Tests
             }
         }
 
-        // Each child holds a focused TextBox, so no child reports Focused itself.
+        // Each child holds a TextBox, which takes the focus when the child is active.
         private void Show(int children)
         {
             for (int i = 0; i < children; i++)
