@@ -93,6 +93,13 @@ namespace KBAdvancedAltTab
                 {
                     if (!this.Contains(this.pnlAdvancedAltTab))
                     {
+                        // The last opening's thumbnails and their snapshots are released first.
+                        for (int i = this.pnlAdvancedAltTab.Controls.Count - 1; i >= 0; i--)
+                        {
+                            (this.pnlAdvancedAltTab.Controls[i] as PictureBox).Image.Dispose();
+                            this.pnlAdvancedAltTab.Controls[i].Dispose();
+                        }
+
                         this.pnlAdvancedAltTab.Controls.Clear();
                         // Centres the panel on the form's outer size, and places the caption label
                         // 50 pixels above the panel, matching the label's height.
