@@ -180,7 +180,9 @@ namespace KBAdvancedAltTab
                         }
 
                         (this.pnlAdvancedAltTab.Controls[this.intFocusedPicID] as PictureBox).BorderStyle = BorderStyle.Fixed3D;
-                        this.lblSelectedChildCaption.Text = base.MdiChildren[this.intFocusedPicID].Text;
+                        // A child closed while the panel is open leaves its thumbnail behind, and
+                        // the index can then pass the last child.
+                        this.lblSelectedChildCaption.Text = this.intFocusedPicID < base.MdiChildren.Length ? base.MdiChildren[this.intFocusedPicID].Text : string.Empty;
                     }
                 }
             }
@@ -197,13 +199,18 @@ namespace KBAdvancedAltTab
                     return;
                 }
 
-                // A minimized child is restored first so that activating it brings it into view.
-                if (base.MdiChildren[this.intFocusedPicID].WindowState == FormWindowState.Minimized)
+                // A minimized child is restored first so that activating it brings it into view. An
+                // index past the last child, left by a closed child, activates nothing.
+                if (this.intFocusedPicID < base.MdiChildren.Length)
                 {
-                    base.MdiChildren[this.intFocusedPicID].WindowState = FormWindowState.Normal;
+                    if (base.MdiChildren[this.intFocusedPicID].WindowState == FormWindowState.Minimized)
+                    {
+                        base.MdiChildren[this.intFocusedPicID].WindowState = FormWindowState.Normal;
+                    }
+
+                    base.MdiChildren[this.intFocusedPicID].Activate();
                 }
 
-                base.MdiChildren[this.intFocusedPicID].Activate();
                 base.Controls.Remove(this.pnlAdvancedAltTab);
                 base.Controls.Remove(this.lblSelectedChildCaption);
                 // Resetting to -1 marks the panel as closed, so the next Ctrl+wheel rebuilds the

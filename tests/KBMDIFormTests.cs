@@ -111,6 +111,17 @@ namespace KBAdvancedAltTab.Tests
             Assert.Null(this.Switcher);
             this.Turn(4, true);
             Assert.Equal(2, this.Switcher.Controls.Count);
+            // A child closed while the panel is open (Ctrl+F4) leaves its thumbnail behind.
+            this.form.MdiChildren[1].Close();
+            do
+            {
+                this.Turn(4, true);
+            }
+            while (this.Framed != 1);
+            Xdo("keyup ctrl");
+            this.WaitFor(() => this.Switcher == null && this.Caption == null);
+            // The release throws nothing, which Mono would answer by disposing the form.
+            Assert.False(this.form.IsDisposed);
         }
 
         [Fact]
