@@ -107,35 +107,35 @@ namespace KBAdvancedAltTab
                         this.lblSelectedChildCaption.Location = new Point(this.pnlAdvancedAltTab.Location.X, this.pnlAdvancedAltTab.Location.Y - 50);
                         this.pnlAdvancedAltTab.BorderStyle = BorderStyle.Fixed3D;
                         this.pnlAdvancedAltTab.AutoScroll = true;
-                        int num = 0;
-                        int num2 = 0;
+                        int column = 0;
+                        int row = 0;
                         foreach (Form form in base.MdiChildren)
                         {
                             // Wraps to a new row after intPreviewPicCountInRow thumbnails. With
                             // 95x72 pictures and gaps of 5 across and 10 down, the third thumbnail
                             // in a row starts at x = 20 + 2*100 = 220, and the second row starts
                             // at y = 20 + 82 = 102.
-                            if (num == this.intPreviewPicCountInRow)
+                            if (column == this.intPreviewPicCountInRow)
                             {
-                                num = 0;
-                                num2++;
+                                column = 0;
+                                row++;
                             }
 
-                            PictureBox item = new PictureBox
+                            PictureBox thumbnail = new PictureBox
                             {
-                                Location = new Point((20 + (num * (this.sizeAdvAltTabPic.Width + 5))), (20 + (num2 * (this.sizeAdvAltTabPic.Height + 10)))),
+                                Location = new Point(20 + (column * (this.sizeAdvAltTabPic.Width + 5)), 20 + (row * (this.sizeAdvAltTabPic.Height + 10))),
                                 Size = this.sizeAdvAltTabPic
                             };
 
-                            this.pnlAdvancedAltTab.Controls.Add(item);
+                            this.pnlAdvancedAltTab.Controls.Add(thumbnail);
                             // Each thumbnail is a snapshot taken when the panel opens. It is not
                             // refreshed while the selection moves.
-                            item.Image = this.SaveBitmap(form);
-                            item.SizeMode = PictureBoxSizeMode.Zoom;
-                            num++;
+                            thumbnail.Image = this.SaveBitmap(form);
+                            thumbnail.SizeMode = PictureBoxSizeMode.Zoom;
+                            column++;
                             if (form.ContainsFocus)
                             {
-                                item.BorderStyle = BorderStyle.Fixed3D;
+                                thumbnail.BorderStyle = BorderStyle.Fixed3D;
                                 // Thumbnails are added in MdiChildren order, so a control index
                                 // doubles as an index into MdiChildren when the selection is read
                                 // on wheel turns and on key release.
