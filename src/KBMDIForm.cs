@@ -37,10 +37,9 @@ namespace KBAdvancedAltTab
                 this.lblSelectedChildCaption.Font = new Font(FontFamily.GenericSansSerif, 30f);
                 this.lblSelectedChildCaption.AutoSize = false;
                 this.lblSelectedChildCaption.TextAlign = ContentAlignment.MiddleCenter;
-                Size primaryMonitorSize = SystemInformation.PrimaryMonitorSize;
                 // Layout depends on the primary monitor width. Any width not listed keeps the
                 // field defaults of a 330x240 panel with three thumbnails per row.
-                switch (primaryMonitorSize.Width)
+                switch (SystemInformation.PrimaryMonitorSize.Width)
                 {
                     case 0x320:
                         this.sizeAdvAltTabPanel = new Size(330, 240);
