@@ -41,37 +41,37 @@ namespace KBAdvancedAltTab
                 // field defaults of a 330x240 panel with three thumbnails per row.
                 switch (SystemInformation.PrimaryMonitorSize.Width)
                 {
-                    case 0x320:
+                    case 800:
                         this.sizeAdvAltTabPanel = new Size(330, 240);
                         this.intPreviewPicCountInRow = 3;
                         this.sizeAdvAltTabPic = new Size(0x5f, 0x48);
                         break;
 
-                    case 0x400:
+                    case 1024:
                         this.sizeAdvAltTabPanel = new Size(330, 240);
                         this.intPreviewPicCountInRow = 3;
                         this.sizeAdvAltTabPic = new Size(0x5f, 0x48);
                         break;
 
-                    case 0x500:
+                    case 1280:
                         this.sizeAdvAltTabPanel = new Size(430, 300);
                         this.sizeAdvAltTabPic = new Size(0x5f, 0x48);
                         this.intPreviewPicCountInRow = 3;
                         break;
 
-                    case 0x5a0:
+                    case 1440:
                         this.sizeAdvAltTabPanel = new Size(430, 300);
                         this.sizeAdvAltTabPic = new Size(0x5f, 0x48);
                         this.intPreviewPicCountInRow = 4;
                         break;
 
-                    case 0x640:
+                    case 1600:
                         this.sizeAdvAltTabPanel = new Size(430, 300);
                         this.sizeAdvAltTabPic = new Size(0x5f, 0x48);
                         this.intPreviewPicCountInRow = 4;
                         break;
 
-                    case 0x690:
+                    case 1680:
                         this.sizeAdvAltTabPanel = new Size(430, 300);
                         this.sizeAdvAltTabPic = new Size(0x5f, 0x48);
                         this.intPreviewPicCountInRow = 4;
