@@ -103,7 +103,7 @@ namespace KBAdvancedAltTab
                         // Centres the panel on the form's outer size, and places the caption label
                         // 50 pixels above the panel, matching the label's height.
                         this.pnlAdvancedAltTab.Location = new Point((base.Width / 2) - (this.pnlAdvancedAltTab.Width / 2), (base.Height / 2) - (this.pnlAdvancedAltTab.Height / 2));
-                        this.lblSelectedChildCaption.Location = new Point(this.pnlAdvancedAltTab.Location.X, this.pnlAdvancedAltTab.Location.Y - 50);
+                        this.lblSelectedChildCaption.Location = new Point(this.pnlAdvancedAltTab.Location.X, this.pnlAdvancedAltTab.Location.Y - this.lblSelectedChildCaption.Height);
                         this.pnlAdvancedAltTab.BorderStyle = BorderStyle.Fixed3D;
                         this.pnlAdvancedAltTab.AutoScroll = true;
                         int column = 0;
